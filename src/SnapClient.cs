@@ -292,7 +292,8 @@ internal static class Api
     private static Dictionary<string, object> Call(string action, string form,
                                                    byte[] body, Config login, string contentType)
     {
-        HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://snap-api.example/snap/api.php?action=" + action);
+        string url = Environment.GetEnvironmentVariable("SNAP_API_URL") ?? "https://snap-api.example/snap/api.php";
+        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url + "?action=" + action);
         req.Method = "POST";
         req.UserAgent = "welrinix.online/2.1";
         // Bodies over 2,000,000 bytes get 180 s instead of 30 s to send and be answered.
