@@ -7,4 +7,6 @@ mkdir -p stubs/bin
 mcs -out:stubs/bin/SnapServer.exe -r:System.Web.Extensions stubs/SnapServer.cs
 dotnet build tests
 # A HOME of their own keeps the settings, Mono's registry and its key store out of yours.
-HOME=$(mktemp -d) LD_LIBRARY_PATH=$PWD/stubs xvfb-run -a dotnet test tests --no-build
+# -noreset: a server reset can refuse the tests' first connection now and then.
+HOME=$(mktemp -d) LD_LIBRARY_PATH=$PWD/stubs xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" \
+    dotnet test tests --no-build

@@ -7,40 +7,29 @@ using Xunit;
 public class FormsTests
 {
     [Fact]
-    public void OverlayDragThenChoiceGivesSelectionAndFlags()
+    public void OverlayDragThenChoiceGivesSelectionAndFlagsAndEscapeIsNotOk()
     {
         using (Bitmap full = new Bitmap(400, 300))
-        using (OverlayForm ov = new OverlayForm(full, new Rectangle(0, 0, 400, 300), Color.Red))
         {
-            ov.Shown += delegate
+            foreach (bool escape in new[] { false, true })
             {
-                Ui.Mouse(ov, "OnMouseDown", 150, 100);
-                Ui.Mouse(ov, "OnMouseMove", 90, 60);
-                Ui.Mouse(ov, "OnMouseUp", 50, 40);
-                Ui.Click(ov, "Record");
-            };
-            ov.ShowDialog();
-            Assert.True(ov.Ok);
-            Assert.Equal(new Rectangle(50, 40, 100, 60), ov.Selection);
-            Assert.True(ov.RecordRequested);
-            Assert.False(ov.EditRequested);
-        }
-    }
-
-    [Fact]
-    public void OverlayEscapeIsNotOk()
-    {
-        using (Bitmap full = new Bitmap(400, 300))
-        using (OverlayForm ov = new OverlayForm(full, new Rectangle(0, 0, 400, 300), Color.Red))
-        {
-            ov.Shown += delegate
-            {
-                Ui.Mouse(ov, "OnMouseDown", 10, 10);
-                Ui.Mouse(ov, "OnMouseUp", 90, 60);
-                Ui.Raise(ov, "ProcessDialogKey", Keys.Escape);
-            };
-            ov.ShowDialog();
-            Assert.False(ov.Ok);
+                using (OverlayForm ov = new OverlayForm(full, new Rectangle(0, 0, 400, 300), Color.Red))
+                {
+                    ov.Shown += delegate
+                    {
+                        Ui.Mouse(ov, "OnMouseDown", 150, 100);
+                        Ui.Mouse(ov, "OnMouseMove", 90, 60);
+                        Ui.Mouse(ov, "OnMouseUp", 50, 40);
+                        if (escape) Ui.Raise(ov, "ProcessDialogKey", Keys.Escape);
+                        else Ui.Click(ov, "Record");
+                    };
+                    ov.ShowDialog();
+                    Assert.Equal(!escape, ov.Ok);
+                    Assert.Equal(new Rectangle(50, 40, 100, 60), ov.Selection);
+                    Assert.Equal(!escape, ov.RecordRequested);
+                    Assert.False(ov.EditRequested);
+                }
+            }
         }
     }
 
@@ -75,10 +64,18 @@ public class FormsTests
     }
 
     [Fact]
-    public void RecorderWritesAnMp4ThroughFinished()
+    public void RecorderReportsTheMp4OrFfmpegsError()
     {
         using (HostForm host = new HostForm())
         {
+            // An area off the screen: ffmpeg ends by itself with an error.
+            string lost = null, why = null;
+            Recorder off = new Recorder(new Rectangle(5000, 5000, 64, 48), Color.Red, host);
+            off.Finished += delegate(string f, string e) { lost = f; why = e; };
+            off.Start();
+            Assert.True(Ui.Pump(() => why != null, 15000));
+            Assert.Null(lost);
+
             string file = null, error = "not finished";
             Recorder rec = new Recorder(new Rectangle(20, 20, 81, 61), Color.Red, host);
             rec.Finished += delegate(string f, string e) { file = f; error = e; };
