@@ -50,7 +50,7 @@ internal class Recorder
         ffmpeg = new Process { StartInfo = psi, EnableRaisingEvents = true };
         ffmpeg.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e)
         {
-            if (!string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0) lastError = e.Data.Trim();
+            if (e.Data != null && e.Data.Trim().Length > 0) lastError = e.Data.Trim();
         };
         ffmpeg.Exited += delegate { OnExited(); };
         try
