@@ -58,8 +58,8 @@ public class ServiceTests : IDisposable
             .Invoke(host, new object[] { Message.Create(host.Handle, Native.WM_HOTKEY, (IntPtr)1, IntPtr.Zero) });
     }
 
-    // Picks a region in the next overlay that opens and presses one of its buttons.
-    private static void PickInOverlay(string button)
+    // Acts on the next overlay that opens.
+    private static void OnOverlay(Action<OverlayForm> act)
     {
         System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
         t.Tick += delegate
@@ -67,11 +67,20 @@ public class ServiceTests : IDisposable
             OverlayForm ov = Application.OpenForms.OfType<OverlayForm>().FirstOrDefault();
             if (ov == null || !ov.Visible) return;
             t.Dispose();
+            act(ov);
+        };
+        t.Start();
+    }
+
+    // Picks a region in the next overlay and presses one of its buttons.
+    private static void PickInOverlay(string button)
+    {
+        OnOverlay(ov =>
+        {
             Ui.Mouse(ov, "OnMouseDown", 10, 20);
             Ui.Mouse(ov, "OnMouseUp", 74, 68);
             Ui.Click(ov, button);
-        };
-        t.Start();
+        });
     }
 
     [Fact]
@@ -194,16 +203,11 @@ public class ServiceTests : IDisposable
         using (TrayApp app = new TrayApp(cfg, trigger, false))
         {
             bool overlayOpened = false;
-            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
-            t.Tick += delegate
+            OnOverlay(ov =>
             {
-                OverlayForm ov = Application.OpenForms.OfType<OverlayForm>().FirstOrDefault();
-                if (ov == null || !ov.Visible) return;
-                t.Dispose();
                 overlayOpened = true;
                 Ui.Raise(ov, "ProcessDialogKey", Keys.Escape);
-            };
-            t.Start();
+            });
             trigger.Set();
             Assert.True(Ui.Pump(() => overlayOpened && Application.OpenForms.OfType<OverlayForm>().Count() == 0, 10000));
             Ui.Pump(() => false, 500);
