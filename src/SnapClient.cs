@@ -765,8 +765,8 @@ internal static class Program
 
             Config config = Config.Load();
 
-            bool webSignup = !config.SignedIn;
-            if (webSignup)
+            bool firstRun = !config.SignedIn;
+            if (firstRun)
             {
                 // First start: the username is chosen right here and the account is
                 // created at once, so the program is usable without visiting the website.
@@ -791,7 +791,7 @@ internal static class Program
 
             // AutoReset means each Set wakes one waiter once.
             using (EventWaitHandle trigger = new EventWaitHandle(false, EventResetMode.AutoReset, TriggerName))
-            using (TrayApp app = new TrayApp(config, trigger, webSignup))
+            using (TrayApp app = new TrayApp(config, trigger, firstRun))
                 Application.Run(app);
         }
     }
