@@ -66,8 +66,8 @@ internal static class Native
     {
         // The high bit of GetKeyState means the key is down. Both the left and the right Windows
         // key are checked.
-        return (GetKeyState(0x5B) & unchecked((short)0x8000)) != 0
-            || (GetKeyState(0x5C) & unchecked((short)0x8000)) != 0;
+        return (GetKeyState((int)Keys.LWin) & 0x8000) != 0
+            || (GetKeyState((int)Keys.RWin) & 0x8000) != 0;
     }
 }
 

@@ -73,8 +73,8 @@ internal class TrayApp : ApplicationContext {
         // Frees the previous combo first, so a failed or changed registration never leaves an old
         // key held.
         UnregisterHotkey();
-        // MOD_NOREPEAT (0x4000) keeps a held key from spamming captures.
-        hotKeyOk = Native.RegisterHotKey(host.Handle, HotKeyId, mods | 0x4000u, (uint)key);
+        // MOD_NOREPEAT keeps a held key from spamming captures.
+        hotKeyOk = Native.RegisterHotKey(host.Handle, HotKeyId, mods | Native.MOD_NOREPEAT, (uint)key);
         return hotKeyOk;
     }
 
@@ -231,9 +231,9 @@ internal class TrayApp : ApplicationContext {
                 Config login = cfg.CopyLogin();
                 Thread th = new Thread(delegate() {
                     byte[] data = null;
-                    try { data = System.IO.File.ReadAllBytes(file); } catch { }
+                    try { data = File.ReadAllBytes(file); } catch { }
                     // The temporary video file is deleted whether or not it could be read.
-                    try { System.IO.File.Delete(file); } catch { }
+                    try { File.Delete(file); } catch { }
                     if (data == null) OnUi(delegate { UploadDone(null, 0, "Could not read the recorded video."); });
                     else Upload(login, data, "video/mp4");
                 });
