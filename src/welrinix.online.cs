@@ -286,7 +286,7 @@ internal class TrayApp : ApplicationContext {
         }
         string msg = url + "  (link copied)";
         if (pruned > 0)
-            msg += "\nYour folder was over " + 100 + " MB, so " + pruned + (pruned == 1 ? " old screenshot was" : " old screenshots were")
+            msg += "\nYour folder was over 100 MB, so " + pruned + (pruned == 1 ? " old screenshot was" : " old screenshots were")
                  + " deleted.";
         tray.ShowBalloonTip(3000, "Uploaded to welrinix.online", msg, ToolTipIcon.Info);
     }
@@ -419,7 +419,7 @@ internal class UsernameForm : Form {
         p.Controls.Add(preview);
 
         p.Controls.Add(UI.Notice(
-            "Storage limit: your folder can hold " + 100 + " MB, which is roughly " + 500
+            "Storage limit: your folder can hold 100 MB, which is roughly 500"
           + " screenshots. When it goes over, the oldest screenshots are deleted automatically to make room, "
           + "and their links stop working.\n\n" +
             "Your screenshots are public: anyone who has a link can see that picture.", w));
@@ -617,7 +617,7 @@ internal class PrefsForm : Form {
             try {
                 Dictionary<string, object> st = Api.Status(login);
                 long count = Api.Num(st, "count");
-                text = UI.FormatMB(Api.Num(st, "used")) + " of " + 100 + " MB used  ("
+                text = UI.FormatMB(Api.Num(st, "used")) + " of 100 MB used  ("
                       + count + (count == 1 ? " screenshot)" : " screenshots)");
             } catch (Exception ex) {
                 text = "Could not check storage: " + ex.Message;
