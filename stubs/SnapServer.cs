@@ -15,6 +15,7 @@ using System.Web.Script.Serialization;
 internal static class SnapServer
 {
     private const long FolderLimit = 104857600;
+    private const string UserPattern = "^[a-z0-9][a-z0-9_-]{2,23}$";
 
     private static void Main(string[] args)
     {
@@ -67,7 +68,7 @@ internal static class SnapServer
 
         string user = req.Headers["X-Snap-User"] ?? "";
         string tokenFile = Path.Combine(data, user + ".token");
-        if (!Regex.IsMatch(user, "^[a-z0-9][a-z0-9_-]{2,23}$") || !File.Exists(tokenFile)
+        if (!Regex.IsMatch(user, UserPattern) || !File.Exists(tokenFile)
             || File.ReadAllText(tokenFile) != (req.Headers["X-Snap-Token"] ?? ""))
         {
             Answer(ctx, 401, Error("Your login is not valid. Choose a new username in Preferences."));
@@ -89,9 +90,11 @@ internal static class SnapServer
                 using (FileStream fs = File.Create(Path.Combine(folder, name)))
                     req.InputStream.CopyTo(fs);
                 int pruned = 0;
+                long used = Files(folder).Sum(f => f.Length);
                 foreach (FileInfo old in Files(folder).Where(f => f.Name != name))
                 {
-                    if (Files(folder).Sum(f => f.Length) <= FolderLimit) break;
+                    if (used <= FolderLimit) break;
+                    used -= old.Length;
                     old.Delete();
                     pruned++;
                 }
@@ -129,7 +132,7 @@ internal static class SnapServer
             if (pair.StartsWith("username="))
                 user = Uri.UnescapeDataString(pair.Substring(9).Replace('+', ' '));
         }
-        if (!Regex.IsMatch(user, "^[a-z0-9][a-z0-9_-]{2,23}$"))
+        if (!Regex.IsMatch(user, UserPattern))
         {
             Answer(ctx, 400, Error("Usernames must be 3-24 characters long and use only a-z, 0-9, - and _."));
             return;
@@ -153,7 +156,7 @@ internal static class SnapServer
     private static void ServeFile(HttpListenerContext ctx, string data)
     {
         string[] parts = ctx.Request.Url.AbsolutePath.Trim('/').Split('/');
-        string path = parts.Length == 2 && Regex.IsMatch(parts[0], "^[a-z0-9][a-z0-9_-]{2,23}$")
+        string path = parts.Length == 2 && Regex.IsMatch(parts[0], UserPattern)
                       && Regex.IsMatch(parts[1], @"^[0-9-]+\.(jpg|mp4)$")
                       ? Path.Combine(data, parts[0], parts[1]) : null;
         if (path == null || !File.Exists(path))
